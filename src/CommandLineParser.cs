@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+
+namespace sw_uploader
+{
+    /// <summary>
+    /// Accepts only flag arguments of the form "-x", where x is a key in the option map. A flag
+    /// that is present maps to true.
+    /// </summary>
+    public class CommandLineParser
+    {
+        public enum ECommandLineParseStatus : short
+        {
+            InvalidArgumentsCount,
+            InvalidOptionMapping,
+            InvalidOptionFormat,
+            UnknownOption,
+            NoError
+        };
+
+        private int minArgCount_;
+        private int maxArgCount_;
+
+        private string[] args_;
+
+        private Dictionary<string, bool> resultMap_;
+        private Dictionary<char, string> optMap_;
+        
+        public CommandLineParser(string[] args, int minArgCount, int maxArgCount, Dictionary<char, string> optMap)
+        {
+            this.args_ = args;
+            this.minArgCount_ = minArgCount;
+            this.maxArgCount_ = maxArgCount;
+            this.optMap_ = optMap;
+            this.resultMap_ = new Dictionary<string, bool>();
+        }
+
+        public ECommandLineParseStatus Parse()
+        {
+            if(args_.Length < minArgCount_ || args_.Length > maxArgCount_)
+            {
+                return ECommandLineParseStatus.InvalidArgumentsCount;
+            }
+
+            if(optMap_.Count == 0)
+            {
+                return ECommandLineParseStatus.InvalidOptionMapping;
+            }
+
+            foreach (string opt in this.args_)
+            {
+                // An empty argument makes these indexes throw; so does a bare "-" at opt[1].
+                if (opt[0] == '-')
+                {
+                    char c = opt[1];
+
+                    if (this.optMap_.ContainsKey(c))
+                    {
+                        string name = this.optMap_[c];
+
+                        // Dictionary.Add throws on a duplicate key, so repeating an option ends in
+                        // an exception rather than a status code.
+                        this.resultMap_.Add(name, true);
+                    }
+                    else
+                    {
+                        return ECommandLineParseStatus.UnknownOption;
+                    }
+                }
+                else
+                {
+                    return ECommandLineParseStatus.InvalidOptionFormat;
+                }
+            }
+            return ECommandLineParseStatus.NoError;
+        }
+
+        public bool GetOptionValue(string opt)
+        {
+            bool val;
+
+            // An option that was not given comes back as false.
+            this.resultMap_.TryGetValue(opt, out val);
+
+            return val;
+        }
+    }
+}
