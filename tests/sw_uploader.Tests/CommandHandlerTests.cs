@@ -1,0 +1,42 @@
+using System.Linq;
+using Xunit;
+
+namespace sw_uploader.Tests
+{
+    public class CommandHandlerTests
+    {
+        [Theory]
+        [InlineData("100", "32768")]
+        [InlineData("128", "40000")]
+        public void RejectsDeviceWhoseGeometryFailsTheChecks(string pageSize, string flashSize)
+        {
+            using StandInPort port = new StandInPort(pageSize, flashSize);
+            CommandHandler handler = new CommandHandler(port.Name);
+
+            Assert.False(handler.DetectDevice());
+            Assert.Null(handler.GetDeviceData());
+        }
+
+        [Fact]
+        public void LargePartTakesFourByteAddresses()
+        {
+            using StandInPort port = new StandInPort("128", "131072");
+            CommandHandler handler = new CommandHandler(port.Name);
+            byte[] page = Enumerable.Range(0, 128).Select(i => (byte)(i * 3)).ToArray();
+
+            Assert.True(handler.DetectDevice());
+            Assert.False(handler.SetAddress(131073));
+            Assert.True(handler.SetAddress(0x12380));
+            Assert.True(handler.WritePage(page, 0, 128));
+            Assert.True(handler.SetAddress(0x12380));
+            Assert.True(handler.VerifyPage(page, 0, 128));
+            Assert.True(handler.SetAddress(0x12380));
+            page[5] ^= 1;
+            Assert.False(handler.VerifyPage(page, 0, 128));
+            handler.ResetDevice();
+
+            page[5] ^= 1;
+            Assert.Equal(page, port.FlashAfterReset().Skip(0x12380).Take(128));
+        }
+    }
+}
