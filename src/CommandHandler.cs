@@ -277,14 +277,11 @@ namespace sw_uploader
 
             if (badChar == true && length > 0)
             {
-                // A trailing zero byte is appended, so that NUL becomes part of the returned
-                // string.
-                byte[] stringData = new byte[length + 1];
+                byte[] stringData = new byte[length];
                 for (int i = 0; i < length; ++i)
                 {
                     stringData[i] = buffer[i + 1];
                 }
-                stringData[length] = 0;
                 return Encoding.UTF8.GetString(stringData, 0, stringData.Length);
             }
             else

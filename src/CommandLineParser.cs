@@ -48,8 +48,7 @@ namespace sw_uploader
 
             foreach (string opt in this.args_)
             {
-                // An empty argument makes these indexes throw; so does a bare "-" at opt[1].
-                if (opt[0] == '-')
+                if (opt.Length > 1 && opt[0] == '-')
                 {
                     char c = opt[1];
 
@@ -57,9 +56,8 @@ namespace sw_uploader
                     {
                         string name = this.optMap_[c];
 
-                        // Dictionary.Add throws on a duplicate key, so repeating an option ends in
-                        // an exception rather than a status code.
-                        this.resultMap_.Add(name, true);
+                        // A repeated option counts once.
+                        this.resultMap_[name] = true;
                     }
                     else
                     {

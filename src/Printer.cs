@@ -10,7 +10,7 @@ namespace sw_uploader
         public static void PrintHelp()
         {
             Console.WriteLine(String.Format("{0} {1} Copyright by {2} {3}", ProgramInfo.ProgramName, ProgramInfo.ProgramVersion, ProgramInfo.ProgramAuthor, ProgramInfo.ProgramYear));
-            Console.WriteLine("USAGE: sw_uploader <COM_PORT> <FILE>.bin [n] [e]");
+            Console.WriteLine("USAGE: sw_uploader <COM_PORT> <FILE>.bin [n] [p]");
             Console.WriteLine("\tn - non-interactive mode");
             Console.WriteLine("\tp - preserve flash content");
         }

@@ -18,6 +18,18 @@ namespace sw_uploader.Tests
         }
 
         [Fact]
+        public void DetectsDeviceAndItsNameAlone()
+        {
+            using StandInPort port = new StandInPort("128", "32768");
+            CommandHandler handler = new CommandHandler(port.Name);
+
+            Assert.True(handler.DetectDevice());
+            Assert.Equal("bootloader stand-in", handler.GetDeviceData().DeviceName);
+            Assert.Equal(128u, handler.GetDeviceData().PageSize);
+            Assert.Equal(32768u, handler.GetDeviceData().FlashSize);
+        }
+
+        [Fact]
         public void LargePartTakesFourByteAddresses()
         {
             using StandInPort port = new StandInPort("128", "131072");

@@ -85,7 +85,7 @@ namespace sw_uploader.Tests
         {
             string output = Runner.Run(this.flash_, new string[0], args);
 
-            Assert.Contains("USAGE: sw_uploader <COM_PORT> <FILE>.bin", output);
+            Assert.Contains("USAGE: sw_uploader <COM_PORT> <FILE>.bin [n] [p]", output);
             Assert.DoesNotContain(">>>", output);
         }
 

@@ -16,6 +16,8 @@ namespace sw_uploader.Tests
         [InlineData(Status.InvalidArgumentsCount, "-n", "-p", "-n")]
         [InlineData(Status.UnknownOption, "-n", "-x")]
         [InlineData(Status.InvalidOptionFormat, "n")]
+        [InlineData(Status.InvalidOptionFormat, "-")]
+        [InlineData(Status.InvalidOptionFormat, "")]
         public void ReportsBadArguments(Status status, params string[] args)
         {
             Assert.Equal(status, Parser(args).Parse());
@@ -28,9 +30,9 @@ namespace sw_uploader.Tests
         }
 
         [Fact]
-        public void GivenOptionsAreTrueAndOthersFalse()
+        public void GivenOptionsAreTrueOnceRepeatedAndOthersFalse()
         {
-            CommandLineParser parser = Parser("-p");
+            CommandLineParser parser = Parser("-p", "-p");
 
             Assert.Equal(Status.NoError, parser.Parse());
             Assert.True(parser.GetOptionValue("preserve-flash"));
