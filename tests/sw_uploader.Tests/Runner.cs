@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -51,14 +52,7 @@ namespace sw_uploader.Tests
 
         public static string[] Command(string flash, string[] geometry, string[] args)
         {
-            string[] command = new string[geometry.Length + args.Length + 4];
-            command[0] = flash;
-            geometry.CopyTo(command, 1);
-            command[geometry.Length + 1] = "--";
-            command[geometry.Length + 2] = "dotnet";
-            command[geometry.Length + 3] = Program;
-            args.CopyTo(command, geometry.Length + 4);
-            return command;
+            return new[] { flash }.Concat(geometry).Concat(new[] { "--", "dotnet", Program }).Concat(args).ToArray();
         }
     }
 
