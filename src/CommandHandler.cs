@@ -244,8 +244,8 @@ namespace sw_uploader
         }
 
         /// <summary>
-        /// The reply is a length byte followed by the name. The length must be 1 to 32, and bytes 1
-        /// to length-1 must fall between 32 and 122. Otherwise the name is "UNKNOWN".
+        /// The reply is a length byte followed by the name. The length must be 1 to 31, and bytes 1
+        /// to length must fall between 32 and 122. Otherwise the name is "UNKNOWN".
         /// </summary>
         private string GetSoftwareVersion()
         {
@@ -259,9 +259,9 @@ namespace sw_uploader
             readed = this.portWrapper_.ReadBlock(buffer, 0, 32);
 
             byte length = readed == true ? buffer[0] : (byte)0;
-            if (length <= 32 && length > 0)
+            if (length < 32 && length > 0)
             {
-                for(int i = 1; i < length; ++i)
+                for(int i = 1; i <= length; ++i)
                 {
                     if (buffer[i] < 32 || buffer[i] > 122)
                     {
@@ -381,8 +381,8 @@ namespace sw_uploader
 
         /// <summary>
         /// Reads the page back and compares it byte for byte with the image. After the data the
-        /// device sends a checksum of what it sent, and that must match too. A mismatch returns
-        /// before the checksum byte is read, so that byte stays in the input buffer.
+        /// device sends a checksum of what it sent, and that must match too. A mismatch still reads
+        /// the checksum byte, so that it doesn't stay in the input buffer.
         /// </summary>
         public bool VerifyPage(byte[] buffer, uint offset, uint bytesToVerify)
         {
@@ -406,6 +406,7 @@ namespace sw_uploader
             {
                 if (buffer[offset + i] != verifyBuffer[i])
                 {
+                    this.portWrapper_.ReadByte();
                     return false;
                 }
             }

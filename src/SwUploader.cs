@@ -249,8 +249,6 @@ namespace sw_uploader
                     }
 
                     Printer.StatusLine("Verifying spare page bytes");
-                    // Unlike the write path, a failed verify does not rewind the address before
-                    // retrying.
                     verifyOk = cmdHandler_.VerifyPage(fileHandler_.GetDataBuffer(), (pagesToVerify - 1) * cmdHandler_.GetDeviceData().PageSize, spareBytes);
                 }
                 else
@@ -268,6 +266,9 @@ namespace sw_uploader
                     ++retryCounter;
                     Console.WriteLine();
                     Printer.Info("Page " + (i + 1) + " verification failed, retrying...");
+
+                    // Rewinds the address to the start of the page, as the write path does.
+                    cmdHandler_.SetAddress((uint)(i * cmdHandler_.GetDeviceData().PageSize));
 
                     if (retryCounter > 3)
                     {

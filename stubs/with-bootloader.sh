@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Runs one command with the bootloader stand-in (stubs/bootloader) as the serial port /dev/ttyUSB0,
 # listed among the serial ports; a plain stand-in for a board, which this machine lacks.
-# Usage: stubs/with-bootloader.sh <FLASH_IMAGE> [PAGE_SIZE FLASH_SIZE] -- <COMMAND> [ARGS...]
+# Usage: stubs/with-bootloader.sh <FLASH_IMAGE> [PAGE_SIZE FLASH_SIZE [GARBLED_READ]] --
+#        <COMMAND> [ARGS...]
 # Needs root (a private mount namespace), socat, and the stand-in built (dotnet build stubs/bootloader).
 # Exits with the command's code. The stand-in writes its flash to FLASH_IMAGE on reset.
 set -u

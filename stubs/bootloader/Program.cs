@@ -1,7 +1,9 @@
 // A stand-in for the board's bootloader, which this machine lacks; it is not the real firmware.
 // It speaks the one-byte command protocol that src/CommandHandler.cs sends, reading commands on
 // standard input and answering on standard output, over a flash kept in an image file.
-// Usage: bootloader <FLASH_IMAGE> [PAGE_SIZE] [FLASH_SIZE]   (128 and 32768 when left out)
+// Usage: bootloader <FLASH_IMAGE> [PAGE_SIZE] [FLASH_SIZE] [GARBLED_READ], 128, 32768 and none
+// when left out. The read-back numbered GARBLED_READ, counting from 1, arrives with its first
+// byte changed, as line noise would leave it.
 using System;
 using System.IO;
 using System.Text;
@@ -20,12 +22,15 @@ namespace bootloader
         private readonly Stream in_ = Console.OpenStandardInput();
         private readonly Stream out_ = Console.OpenStandardOutput();
         private uint address_;
+        private readonly int garbledRead_;
+        private int reads_;
 
         private Program(string[] args)
         {
             this.imagePath_ = args[0];
             this.pageSize_ = args.Length > 1 ? uint.Parse(args[1]) : 128;
             this.flash_ = new byte[args.Length > 2 ? uint.Parse(args[2]) : 32768];
+            this.garbledRead_ = args.Length > 3 ? int.Parse(args[3]) : 0;
             Array.Fill(this.flash_, (byte)0xFF);
 
             if (File.Exists(this.imagePath_))
@@ -130,6 +135,11 @@ namespace bootloader
             {
                 reply[i] = this.flash_[this.address_ + i];
                 reply[count] += reply[i];
+            }
+
+            if (++this.reads_ == this.garbledRead_)
+            {
+                reply[0] ^= 1;
             }
 
             this.address_ += (uint)count;

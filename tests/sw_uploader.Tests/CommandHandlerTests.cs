@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -27,6 +28,25 @@ namespace sw_uploader.Tests
             Assert.Equal("bootloader stand-in", handler.GetDeviceData().DeviceName);
             Assert.Equal(128u, handler.GetDeviceData().PageSize);
             Assert.Equal(32768u, handler.GetDeviceData().FlashSize);
+        }
+
+        /// <summary>
+        /// A device that answers every query at once after the first byte: a length of 32 leaves
+        /// 31 bytes for the name in the 32-byte reply, and "{" is past the allowed range.
+        /// </summary>
+        [Theory]
+        [InlineData("\u0020AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA")]
+        [InlineData("\u0005AAAA{")]
+        public void NameThatFailsTheChecksIsUnknown(string name)
+        {
+            byte[] replies = new byte[] { 63, 79, 0x10 }.Concat(name.PadRight(32, 'A').Select(c => (byte)c)).Concat(new byte[] { 0, 128, 0, 0, 128, 0 }).ToArray();
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, replies);
+            using StandInPort port = new StandInPort(null, null, "SYSTEM:head -c1 >/dev/null; cat " + file + "; exec cat >/dev/null");
+            CommandHandler handler = new CommandHandler(port.Name);
+
+            Assert.True(handler.DetectDevice());
+            Assert.Equal("UNKNOWN", handler.GetDeviceData().DeviceName);
         }
 
         [Fact]

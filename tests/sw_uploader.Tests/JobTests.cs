@@ -28,10 +28,13 @@ namespace sw_uploader.Tests
             File.WriteAllBytes(Path.Combine(this.dir_, "empty.bin"), new byte[0]);
         }
 
-        [Fact]
-        public void FlashesImageAndLeavesTheRestErased()
+        // The second case garbles the first read-back once, so page 1 must be verified again.
+        [Theory]
+        [InlineData]
+        [InlineData("128", "32768", "1")]
+        public void FlashesImageAndLeavesTheRestErased(params string[] standIn)
         {
-            string output = Runner.Run(this.flash_, new string[0], "/dev/ttyUSB0", this.firmwarePath_, "-n");
+            string output = Runner.Run(this.flash_, standIn, "/dev/ttyUSB0", this.firmwarePath_, "-n");
 
             Assert.Contains("Flash page size: 128", output);
             Assert.Contains("FINISHED!", output);

@@ -63,12 +63,15 @@ namespace sw_uploader.Tests
     {
         private readonly Process socat_;
 
-        public StandInPort(string pageSize, string flashSize)
+        /// <summary>
+        /// A device given as a socat address replaces the stand-in.
+        /// </summary>
+        public StandInPort(string pageSize, string flashSize, string device = null)
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             this.Name = Path.Combine(dir, "tty");
             this.Flash = Path.Combine(dir, "flash.bin");
-            this.socat_ = Process.Start("socat", new[] { "pty,raw,echo=0,link=" + this.Name, $"EXEC:dotnet {Runner.StandIn} {this.Flash} {pageSize} {flashSize}" });
+            this.socat_ = Process.Start("socat", new[] { "pty,raw,echo=0,link=" + this.Name, device ?? $"EXEC:dotnet {Runner.StandIn} {this.Flash} {pageSize} {flashSize}" });
 
             for (int i = 0; i < 100 && !File.Exists(this.Name); ++i)
             {
