@@ -28,8 +28,6 @@ namespace sw_uploader
         /// </summary>
         public bool DetectDevice()
         {
-            bool flag;
-
             if (!InitializeConnection())
             {
                 return false;
@@ -37,21 +35,12 @@ namespace sw_uploader
 
             this.deviceData_ = ReadDeviceData();
 
-            if (this.deviceData_ == null)
-            {
-                flag = false;
-            }
-            else
-            {
-                flag = true;
-            }
-
-            return flag;
+            return this.deviceData_ != null;
         }
 
         public bool EraseChip()
         {
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
 
             // There is no timeout here: the loop keeps polling until some byte arrives, so an
             // unresponsive device hangs this call.
@@ -60,12 +49,12 @@ namespace sw_uploader
             do
             {
                 System.Threading.Thread.Sleep(100);
-                TValue = this.portWrapper_.ReadByte();
+                reply = this.portWrapper_.ReadByte();
             }
-            while (TValue.Item1 == false);
+            while (reply.Item1 == false);
 
             // Any byte other than 79 counts as a failed erase.
-            if (TValue.Item2 == 79)
+            if (reply.Item2 == 79)
             {
                 return true;
             }
@@ -86,7 +75,7 @@ namespace sw_uploader
         /// </summary>
         public bool SetAddress(uint address)
         {
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
 
             // The address equal to FlashSize is still accepted; only larger ones are rejected.
             if (address > this.deviceData_.FlashSize)
@@ -109,9 +98,9 @@ namespace sw_uploader
 
             System.Threading.Thread.Sleep(100);
 
-            TValue = this.portWrapper_.ReadByte();
+            reply = this.portWrapper_.ReadByte();
 
-            if (TValue.Item1 == true && TValue.Item2 == 79)
+            if (reply.Item1 == true && reply.Item2 == 79)
             {
                 return true;
             }
@@ -145,7 +134,7 @@ namespace sw_uploader
         private bool InitializeConnection()
         {
             int retryCount = 0;
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
             bool connected = false;
             do
             {
@@ -153,9 +142,9 @@ namespace sw_uploader
 
                 System.Threading.Thread.Sleep(100);
 
-                TValue = this.portWrapper_.ReadByte();
+                reply = this.portWrapper_.ReadByte();
 
-                if (TValue.Item1 == true && TValue.Item2 == 63)
+                if (reply.Item1 == true && reply.Item2 == 63)
                 {
                     connected = true;
                     break;
@@ -167,9 +156,9 @@ namespace sw_uploader
             {
                 this.portWrapper_.SendByte(27);
                 System.Threading.Thread.Sleep(100);
-                TValue = this.portWrapper_.ReadByte();
+                reply = this.portWrapper_.ReadByte();
 
-                if (TValue.Item1 == true && TValue.Item2 == 79)
+                if (reply.Item1 == true && reply.Item2 == 79)
                 {
                     return true;
                 }
@@ -225,17 +214,17 @@ namespace sw_uploader
 
         private byte GetBootloaderVersion()
         {
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
             this.portWrapper_.SendByte(66);
             
             // Any read failure returns 0, which the version check then rejects.
             System.Threading.Thread.Sleep(10);
             
-            TValue = this.portWrapper_.ReadByte();
+            reply = this.portWrapper_.ReadByte();
 
-            if (TValue.Item1 == true)
+            if (reply.Item1 == true)
             {
-                return TValue.Item2;
+                return reply.Item2;
             }
             else
             {
@@ -349,7 +338,7 @@ namespace sw_uploader
         /// </summary>
         public bool WritePage(byte[] buffer, uint offset, uint bytesToWrite)
         {
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
             byte checksum;
 
             this.portWrapper_.SendByte(87);
@@ -364,11 +353,11 @@ namespace sw_uploader
             do
             {
                 System.Threading.Thread.Sleep(100);
-                TValue = this.portWrapper_.ReadByte();
+                reply = this.portWrapper_.ReadByte();
             }
-            while (TValue.Item1 == false);
+            while (reply.Item1 == false);
 
-            if (TValue.Item2 == 79)
+            if (reply.Item2 == 79)
             {
                 return true;
             }
@@ -386,7 +375,7 @@ namespace sw_uploader
         /// </summary>
         public bool VerifyPage(byte[] buffer, uint offset, uint bytesToVerify)
         {
-            Tuple<bool, byte> TValue;
+            Tuple<bool, byte> reply;
             byte[] verifyBuffer = new byte[bytesToVerify];
             byte checksum;
             
@@ -414,13 +403,13 @@ namespace sw_uploader
             do
             {
                 System.Threading.Thread.Sleep(10);
-                TValue = this.portWrapper_.ReadByte();
+                reply = this.portWrapper_.ReadByte();
             }
-            while (TValue.Item1 == false);
+            while (reply.Item1 == false);
 
             checksum = Utils.ComputeChecksum(verifyBuffer, 0, (int)bytesToVerify);
 
-            if (checksum != TValue.Item2)
+            if (checksum != reply.Item2)
             {
                 return false;
             }
