@@ -176,7 +176,7 @@ namespace sw_uploader
             DeviceData thisData = new DeviceData();
 
             thisData.BootloaderVersion = GetBootloaderVersion();
-            thisData.DeviceName = GetSoftwareVersion();
+            thisData.DeviceName = GetDeviceName();
             thisData.PageSize = GetPageSize();
             thisData.FlashSize = GetFlashSize();
 
@@ -236,11 +236,11 @@ namespace sw_uploader
         /// The reply is a length byte followed by the name. The length must be 1 to 31, and bytes 1
         /// to length must fall between 32 and 122. Otherwise the name is "UNKNOWN".
         /// </summary>
-        private string GetSoftwareVersion()
+        private string GetDeviceName()
         {
             byte[] buffer = new byte[32];
             bool readed;
-            bool badChar = true;
+            bool nameValid = true;
 
             this.portWrapper_.SendByte(83);
 
@@ -254,17 +254,17 @@ namespace sw_uploader
                 {
                     if (buffer[i] < 32 || buffer[i] > 122)
                     {
-                        badChar = false;
+                        nameValid = false;
                         break;
                     }
                 }
             }
             else
             {
-                badChar = false;
+                nameValid = false;
             }
 
-            if (badChar == true && length > 0)
+            if (nameValid == true && length > 0)
             {
                 byte[] stringData = new byte[length];
                 for (int i = 0; i < length; ++i)
