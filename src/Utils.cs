@@ -15,7 +15,7 @@ namespace sw_uploader
             {
                 if ((val & 0x01) == 1)
                 {
-                    bitOnCounter++;;
+                    bitOnCounter++;
                 }
 
                 val = val >> 1;
@@ -46,16 +46,16 @@ namespace sw_uploader
         /// </summary>
         public static byte ComputeChecksum(byte[] buffer, int offset, int count)
         {
-            byte crc = 0;
+            byte sum = 0;
 
             for (int i = 0; i < count; ++i)
             {
                 byte data = buffer[offset + i];
 
-                crc = (byte)(crc + data);
+                sum = (byte)(sum + data);
             }
             
-            return crc;
+            return sum;
         }
     }
 }
