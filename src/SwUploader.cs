@@ -310,13 +310,13 @@ namespace sw_uploader
 
             CommandLineParser.ECommandLineParseStatus stat = CommandLineParser.ECommandLineParseStatus.NoError;
 
-            if (this.runArguments_.Length > 2)
+            if (this.runArguments_.Length > ArgsIndexInteractive)
             {
-                opts = new string[this.runArguments_.Length - 2];
+                opts = new string[this.runArguments_.Length - ArgsIndexInteractive];
 
-                for (int i = 2; i < this.runArguments_.Length; ++i)
+                for (int i = ArgsIndexInteractive; i < this.runArguments_.Length; ++i)
                 {
-                    opts[i - 2] = this.runArguments_[i];
+                    opts[i - ArgsIndexInteractive] = this.runArguments_[i];
                 }
             }
             else
