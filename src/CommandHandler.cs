@@ -370,14 +370,15 @@ namespace sw_uploader
 
         /// <summary>
         /// Reads the page back and compares it byte for byte with the image. After the data the
-        /// device sends a checksum of what it sent, and that must match too. A mismatch still reads
-        /// the checksum byte, so that it doesn't stay in the input buffer.
+        /// device sends a checksum of what it sent, and that must match too. A mismatch still waits
+        /// for the checksum byte, so that it doesn't stay in the input buffer.
         /// </summary>
         public bool VerifyPage(byte[] buffer, uint offset, uint bytesToVerify)
         {
             Tuple<bool, byte> reply;
             byte[] verifyBuffer = new byte[bytesToVerify];
             byte checksum;
+            bool dataMatches = true;
             
             this.portWrapper_.SendByte(82);
 
@@ -395,8 +396,8 @@ namespace sw_uploader
             {
                 if (buffer[offset + i] != verifyBuffer[i])
                 {
-                    this.portWrapper_.ReadByte();
-                    return false;
+                    dataMatches = false;
+                    break;
                 }
             }
 
@@ -409,7 +410,7 @@ namespace sw_uploader
 
             checksum = Utils.ComputeChecksum(verifyBuffer, 0, (int)bytesToVerify);
 
-            if (checksum != reply.Item2)
+            if (!dataMatches || checksum != reply.Item2)
             {
                 return false;
             }
